@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using GalaSoft.MvvmLight.Messaging;
-using MapRouter.Config;
 
 namespace MapRouter.Base
 {
@@ -118,8 +117,8 @@ namespace MapRouter.Base
 
             // If the connection requires master / slave logic.
             bool isMasterSlaveHandlingRequired =
-               Router.Instance.GetDeviceAtPort(srcPort).DeviceDefinition.Group == Config.Configuration.Device_Group.Stagebox &&
-               Router.Instance.GetDeviceAtPort(dstPort).DeviceDefinition.Group == Config.Configuration.Device_Group.Console;
+               Router.Instance.GetDeviceAtPort(srcPort).DeviceDefinition.Group == Configuration.Device_Group.Stagebox &&
+               Router.Instance.GetDeviceAtPort(dstPort).DeviceDefinition.Group == Configuration.Device_Group.Console;
 
             // Checking redundancies
             if (((srcPort % 2 == 1) && _ports[srcPort].IsPortRedundant) || ((dstPort % 2 == 1) && _ports[dstPort].IsPortRedundant))
@@ -239,7 +238,7 @@ namespace MapRouter.Base
         {
             if (isMasterSlaveHandlingRequired && existingSrcLink.isMaster)
                 foreach (var otherCon in GetDestinations(existingSrcLink.srcPort, existingSrcLink.srcSocket))
-                    if (!otherCon.sourceLink.isMaster && Router.Instance.GetDeviceAtPort(otherCon.dstPort).DeviceDefinition.Group == Config.Configuration.Device_Group.Console)
+                    if (!otherCon.sourceLink.isMaster && Router.Instance.GetDeviceAtPort(otherCon.dstPort).DeviceDefinition.Group == Configuration.Device_Group.Console)
                     {
                         UndoRedoManager.Instance.ExecuteAndRecordNewAction(
                             () => { otherCon.sourceLink.isMaster = true; },
@@ -268,7 +267,7 @@ namespace MapRouter.Base
             foreach (var otherCon in GetDestinations(newSrcLink.srcPort, newSrcLink.srcSocket))
             {
                 // Must not be our connection to fit inside this If. This prevents against a console destination encountered first.
-                if (otherCon.sourceLink != newSrcLink && Router.Instance.GetDeviceAtPort(otherCon.dstPort).DeviceDefinition.Group == Config.Configuration.Device_Group.Console)
+                if (otherCon.sourceLink != newSrcLink && Router.Instance.GetDeviceAtPort(otherCon.dstPort).DeviceDefinition.Group == Configuration.Device_Group.Console)
                 {
                     hasMasterDestinationBeenEncountered = true;
 

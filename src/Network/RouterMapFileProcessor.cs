@@ -3,7 +3,7 @@ using System.Linq;
 using System.Xml.Linq;
 using System.IO;
 
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using GalaSoft.MvvmLight.Messaging;
 
 using MapRouter.Base;

@@ -7,7 +7,7 @@ using MapRouter.ViewModel.ChildViewModels;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Messaging;
 using MapRouter.Base;
-using MapRouter.Base.Configuration;
+using static MapRouter.Base.Configuration;
 using MapRouter.Dialogs;
 using MapRouter.ViewModel.Dialogs;
 using MapRouter.Network;
@@ -711,7 +711,7 @@ namespace MapRouter.ViewModel
                     // Routes and the name are kept only when both the old and new types are in the
                     // Undefined group. Any other type change on a routed port needs confirmation
                     // and clears all routing for the port.
-                    if (deviceDefinition.Group == ManufacturerGroupType.Undefined && devVm.Device.DeviceDefinition.Group == ManufacturerGroupType.Undefined)
+                    if (deviceDefinition.Group == Device_Group.Undefined && devVm.Device.DeviceDefinition.Group == Device_Group.Undefined)
                     {
                         deviceName = devVm.Device.AssignedName;
                     }

@@ -9,7 +9,7 @@ namespace MapRouter.ViewModel
     using System.Windows.Input;
     using GalaSoft.MvvmLight;
     using GalaSoft.MvvmLight.Messaging;
-    using Microsoft.Practices.ServiceLocation;
+    using CommonServiceLocator;
     using MapRouter.Base;
     using MapRouter.Behaviours;
     using MapRouter.Dialogs;
