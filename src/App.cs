@@ -216,8 +216,9 @@ namespace MapRouter
                 }
                 else if (result == MessageBoxResult.OK)
                 {
-                    // Waits with no timeout, so if the save never runs afterSaveAction the exit
-                    // path stays blocked.
+                    // OK means a save has started; it runs afterSaveAction when the file is
+                    // written. A save that fails to write sends no afterSaveAction, and the wait
+                    // has no timeout.
                     SaveFinishedEvent.WaitOne();
                 }
 			}

@@ -111,8 +111,7 @@ namespace MapRouter.Base
         /// </summary>
         public bool RouteSingleSocket(uint srcPort, uint srcSocket, uint dstPort, uint dstSocket, Routing_Edit_Mode editMode, Routing_Master_Edit_Mode masterMode)
         {
-            // Returns true when the map changed. It also returns true on the path where the source
-            // socket differs but the edit mode skipped the change.
+            // Returns true when the map changed.
             bool connectionChanged = false;
 
             // If the connection requires master / slave logic.
@@ -142,6 +141,7 @@ namespace MapRouter.Base
                     UndoRedoManager.Instance.ExecuteAndRecordNewAction(
                         () => { _map[dstPort].Remove(entry.Key); },
                         () => { _map[dstPort].Add(entry.Key, savedExistingSrcLink); });
+                    connectionChanged = true;
                 }
             };
 
@@ -166,13 +166,14 @@ namespace MapRouter.Base
                             UndoRedoManager.Instance.ExecuteAndRecordNewAction(
                                 () => { this._map[dstPort].Remove(dstSocket); },
                                 () => { this._map[dstPort].Add(dstSocket, existingSrcLink); });
+                            connectionChanged = true;
                         }
                         else
                         {
                             removeOldRoutings();
                             // Routing the same link again changes no mapping. It only applies
                             // old-link cleanup and the requested master mode.
-                            return AssignMasterOnSetConnection(isMasterSlaveHandlingRequired, existingSrcLink, masterMode);
+                            return AssignMasterOnSetConnection(isMasterSlaveHandlingRequired, existingSrcLink, masterMode) || connectionChanged;
                         }
                     }
                     else
@@ -198,9 +199,10 @@ namespace MapRouter.Base
                             // master role to another console destination of the new source socket,
                             // if one exists.
                             AssignMasterOnSetConnection(isMasterSlaveHandlingRequired, existingSrcLink, masterMode);
+                            connectionChanged = true;
                         }
 
-                        return true;
+                        return connectionChanged;
                     }
                 }
                 else
@@ -227,7 +229,7 @@ namespace MapRouter.Base
                 }
             }
 
-            return false;
+            return connectionChanged;
         }
 
         /// <summary>

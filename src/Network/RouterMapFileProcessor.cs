@@ -54,7 +54,7 @@ namespace MapRouter.Network {
                 {
                     XDocument  mapDoc = XDocument.Load(xmlFileName);
                     if (!LoadRouterMap(mapDoc))
-                        return;
+                        throw new InvalidDataException("unsupported file version");
                     routerVm.RouterFilePath = xmlFileName;
                     routerVm.RouterMapName = Path.GetFileNameWithoutExtension(xmlFileName);
                     Messenger.Default.Send(new IOCompletedNotification { success = true, nextAction = afterLoadAction });
@@ -118,6 +118,11 @@ namespace MapRouter.Network {
                             device.RoutingSourceSocketNames.Add(uint.Parse(socket.Attribute("num").Value)-1, socket.Value);
                         foreach (XElement socket in portElement.Elements("RoutingDestinationSockets").Elements("Socket"))
                             device.RoutingDestinationSocketNames.Add(uint.Parse(socket.Attribute("num").Value)-1, socket.Value);
+
+                        // The odd half of a redundant pair shares its partner's device, as a pair
+                        // made in the editor does.
+                        if (portIndex % 2 == 1 && routerVm.DevicePorts[portIndex - 1].IsRedundant)
+                            device = routerVm.DevicePorts[portIndex - 1].Device;
 
                         routerVm.DevicePorts[portIndex].Device = device;
                     }

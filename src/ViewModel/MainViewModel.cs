@@ -390,11 +390,12 @@ namespace MapRouter.ViewModel
             ShowDialog(messageBox);
 
             // Only Save starts a save. In that case the follow-up action runs after the I/O
-            // finishes. On Don't Save the caller runs the action itself, and on Cancel nothing
-            // happens.
+            // finishes; when no save starts (Save As cancelled) the answer is Cancel. On Don't
+            // Save the caller runs the action itself, and on Cancel nothing happens.
             if (messageBox.Result == MessageBoxResult.OK)
             {
-                ((App)Application.Current).DoSaveMap(afterSaveAction);
+                if (!((App)Application.Current).DoSaveMap(afterSaveAction))
+                    return MessageBoxResult.Cancel;
             }
 
             return messageBox.Result;
@@ -574,9 +575,9 @@ namespace MapRouter.ViewModel
                             Router.Instance.RouterMap.ClearRoutingForPort(devVm.PortIndex);
                             Router.Instance.RouterMap.MoveRouting(selectedDevVm.PortIndex, devVm.PortIndex);
 
-                            // The source and destination highlight moves with the device. Only the
-                            // device itself is recorded for undo; the routing and highlight
-                            // changes made here are not recorded.
+                            // The source and destination highlight moves with the device. The
+                            // routing above and the devices below are recorded for undo; the
+                            // highlight changes made here are not.
                             devVm.IsSelectedAsSource = selectedDevVm.IsSelectedAsSource;
                             devVm.IsSelectedAsDestination = selectedDevVm.IsSelectedAsDestination;
 
@@ -584,6 +585,7 @@ namespace MapRouter.ViewModel
                             devVm.IsSelected = true;
 
                             Device savedDevice = selectedDevVm.Device;
+                            Device savedTargetDevice = devVm.Device;
 
                             UndoRedoManager.Instance.ExecuteAndRecordNewAction(
                                 delegate()
@@ -593,7 +595,7 @@ namespace MapRouter.ViewModel
                                 },
                                 delegate()
                                 {
-                                    devVm.Device = null;
+                                    devVm.Device = savedTargetDevice;
                                     selectedDevVm.Device = savedDevice;
                                 });
 
@@ -669,9 +671,9 @@ namespace MapRouter.ViewModel
                     if (devVm != selectedDevVm)
                     {
                         devVm.IsSelected = true;
-                        // The paired port of the newly selected device is deselected here, while a
-                        // first selection selects it. This matches the code as written.
-                        _routerVm.ExecuteForPairedPort(devVm, delegate (DeviceViewModel d) { d.IsSelected = false; });
+                        // The paired port of the newly selected device is selected with it, as on a
+                        // first selection.
+                        _routerVm.ExecuteForPairedPort(devVm, delegate (DeviceViewModel d) { d.IsSelected = true; });
                     }
                     RaisePropertyChanged("NetworkDevices");
                 }
@@ -1069,6 +1071,9 @@ namespace MapRouter.ViewModel
                                  }
                              });
 
+                        if (saved.isRedundant)
+                            Router.Instance.RouterMap.SetPortRedundancy(selectedDevVm.PortIndex, false);
+
                         _routerVm.IsDirty = true;
 
                         UndoRedoManager.Instance.EndChainOfActions(action);
@@ -1131,7 +1136,7 @@ namespace MapRouter.ViewModel
 
             SaveAsMapButton = new ButtonViewModel();
             SaveAsMapButton.Label = "Save as";
-            SaveAsMapButton.ToolTipHeader = "Load (Ctrl+Alt+S)";
+            SaveAsMapButton.ToolTipHeader = "Save as (Ctrl+Alt+S)";
             SaveAsMapButton.ToolTip = "Save the map with a new name";
 
             SaveMapButton = new ButtonViewModel();

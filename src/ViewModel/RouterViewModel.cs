@@ -571,18 +571,21 @@ namespace MapRouter.ViewModel
             SwapSourceDestinationButton.ToolTipHeader = "Swap TO/FROM (Alt+W)";
             SwapSourceDestinationButton.ToolTip = "Swap the source and destination for the routing";
             // The swap is done only through the per-port selection flags, and the selection is
-            // then re-read. A missing end stays missing after the swap.
+            // then re-read. A missing end stays missing after the swap; the partner of a redundant
+            // end swaps with it.
             SwapSourceDestinationButton.OnClicked += new ButtonClickHandler((s, e) =>
                 {
                     if (_source != null)
                     {
                         DevicePorts[(int)_source.PortIndex].IsSelectedAsDestination = true;
                         DevicePorts[(int)_source.PortIndex].IsSelectedAsSource = false;
+                        ExecuteForPairedPort(_source, d => { d.IsSelectedAsDestination = true; d.IsSelectedAsSource = false; });
                     }
                     if (_destination != null)
                     {
                         DevicePorts[(int)_destination.PortIndex].IsSelectedAsSource = true;
                         DevicePorts[(int)_destination.PortIndex].IsSelectedAsDestination = false;
+                        ExecuteForPairedPort(_destination, d => { d.IsSelectedAsSource = true; d.IsSelectedAsDestination = false; });
                     }
 
                     SelectionAsSourceAsDestinationChanged();

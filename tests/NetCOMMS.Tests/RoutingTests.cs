@@ -59,6 +59,14 @@ namespace MapRouter.Tests
         }
 
         [Fact]
+        public void RoutingTellsWhetherTheMapChanged()
+        {
+            Assert.True(Route(0, 3, 1, 5));
+            Assert.False(Route(0, 4, 1, 5, Routing_Edit_Mode.Clear));
+            Assert.True(Route(0, 3, 1, 5, Routing_Edit_Mode.Invert));
+        }
+
+        [Fact]
         public void OneSourceSocketFeedsOneSocketPerDestinationPortAndAFedSocketKeepsItsSourcePort()
         {
             Route(0, 3, 1, 5);
