@@ -38,7 +38,7 @@ ip -n "$devices_ns" link set lo up
 ip -n "$tests_ns" link set nct$$ up
 ip -n "$devices_ns" link set ncd$$ up
 
-hosts="127.0.0.1 localhost\n10.201.0.1 $(hostname)\n$router router\n"
+hosts="127.0.0.1 localhost\n10.201.0.1 $HOSTNAME\n$router router\n"
 address=11
 for folder in stubs/consoles/*/; do
     ip -n "$devices_ns" addr add 10.201.0.$address/24 dev ncd$$
