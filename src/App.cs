@@ -10,6 +10,7 @@ using System.Threading;
 using System.Windows;
 
 using System.Windows.Media.Effects;
+using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Threading;
 
 namespace MapRouter
@@ -198,7 +199,8 @@ namespace MapRouter
 
         /// <summary>
         /// Called both for session ending and for the exit command. Cancel vetoes the exit; OK
-        /// blocks here until the scheduled save signals SaveFinishedEvent; No exits without saving.
+        /// blocks here until the save has finished, and a save that failed vetoes it too; No
+        /// exits without saving.
         /// </summary>
         void ExitRequested(CancelEventArgs cancelEventArgs)
 		{
@@ -209,6 +211,10 @@ namespace MapRouter
 
             if (routerVm.IsDirty)
 			{
+                // A save that fails to write runs no afterSaveAction; its failed
+                // IOCompletedNotification ends the wait instead.
+                Messenger.Default.Register<IOCompletedNotification>(this, m => { if (!m.success) SaveFinishedEvent.Set(); });
+
 				var result = vm.SaveAndScheduleActionIfRequired(afterSaveAction);
                 if (result == MessageBoxResult.Cancel)
                 {
@@ -217,10 +223,12 @@ namespace MapRouter
                 else if (result == MessageBoxResult.OK)
                 {
                     // OK means a save has started; it runs afterSaveAction when the file is
-                    // written. A save that fails to write sends no afterSaveAction, and the wait
-                    // has no timeout.
+                    // written. A failed save leaves the map dirty, and the program stays open.
                     SaveFinishedEvent.WaitOne();
+                    if (routerVm.IsDirty) cancelEventArgs.Cancel = true;
                 }
+
+                Messenger.Default.Unregister<IOCompletedNotification>(this);
 			}
 		}
 

@@ -5,7 +5,7 @@ namespace MapRouter.Behaviours
     public delegate void OverviewMapDragHandler(object sender, ScrollControllerEventArgs e);
 
     /// <summary>
-    /// How far the view should scroll its map, in the map's pixels.
+    /// How far the view should scroll its map since the drag began, in the map's pixels.
     /// </summary>
     public class ScrollControllerEventArgs : EventArgs
     {

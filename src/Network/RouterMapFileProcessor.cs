@@ -112,6 +112,8 @@ namespace MapRouter.Network {
                         // NetDevId is preferred. NetworkDeviceId is read only when NetDevId is
                         // absent.
                         device.AssignedNetworkId = portElement.Elements("NetDevId").FirstOrDefault()?.Value ?? portElement.Elements("NetworkDeviceId").FirstOrDefault()?.Value;
+                        // An empty id, as written for a device without a console, reads as none.
+                        if (device.AssignedNetworkId == "") device.AssignedNetworkId = null;
 
                         // Read routing socket name maps
                         foreach (XElement socket in portElement.Elements("RoutingSourceSockets").Elements("Socket"))
@@ -174,6 +176,11 @@ namespace MapRouter.Network {
 
                     if (routerVm.DevicePorts[srcPort].Device == null || routerVm.DevicePorts[dstPort].Device == null)
                         continue; // Connections only made with real ports, ignore connection if this criteria is not met
+
+                    // Routes into the odd half of a redundant pair are left out, as its own
+                    // entries are above: the router's copy repeats the pair's routes there.
+                    if (dstPort % 2 == 1 && routerVm.DevicePorts[dstPort - 1].IsRedundant)
+                        continue;
 
                     int rangeLength = numbers[4];
                     bool isMaster = (numbers[5] == 1);

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using MapRouter.Behaviours;
 
 namespace MapRouter.View
@@ -11,6 +12,8 @@ namespace MapRouter.View
     public partial class RoutingPage : UserControl
     {
         IScrollController _scrollController;
+        double _dragStartHorizontalOffset;
+        double _dragStartVerticalOffset;
 
         public RoutingPage()
         {
@@ -30,10 +33,20 @@ namespace MapRouter.View
                 _scrollController.ScrollController -= ScrollMap;
         }
 
+        void OverviewDragStarted(object sender, DragStartedEventArgs e)
+        {
+            _dragStartHorizontalOffset = MapScrollViewer.HorizontalOffset;
+            _dragStartVerticalOffset = MapScrollViewer.VerticalOffset;
+        }
+
+        /// <summary>
+        /// The overview's Thumb does not move, so the change is counted from where the map stood
+        /// when the drag began.
+        /// </summary>
         void ScrollMap(object sender, ScrollControllerEventArgs e)
         {
-            MapScrollViewer.ScrollToHorizontalOffset(MapScrollViewer.HorizontalOffset + e.HorizontalChange);
-            MapScrollViewer.ScrollToVerticalOffset(MapScrollViewer.VerticalOffset + e.VerticalChange);
+            MapScrollViewer.ScrollToHorizontalOffset(_dragStartHorizontalOffset + e.HorizontalChange);
+            MapScrollViewer.ScrollToVerticalOffset(_dragStartVerticalOffset + e.VerticalChange);
         }
     }
 }

@@ -557,7 +557,8 @@ namespace MapRouter.ViewModel
                         if (!devVm.IsRouted || IsUserHappyToRemoveAllConnections(devVm.PortName))
                         {
                             // The chain action runs when the chain ends and again after each undo
-                            // or redo. It refreshes port displays and validation for both ports.
+                            // or redo. It refreshes port displays and validation for both ports,
+                            // and the commands, which follow the selection.
                             Action action = delegate()
                             {
                                 GalaSoft.MvvmLight.Messaging.Messenger.Default.Send(new PortNotification() { port = selectedDevVm.PortIndex });
@@ -565,6 +566,7 @@ namespace MapRouter.ViewModel
 
                                 _routerVm.SelectionAsSourceAsDestinationChanged(); 
                                 _routerVm.ValidateDeviceStatus();
+                                ReavaluateAvailableCommands();
                             };
 
                             UndoRedoManager.Instance.StartChainOfActions(action);
@@ -619,6 +621,7 @@ namespace MapRouter.ViewModel
 
                             _routerVm.SelectionAsSourceAsDestinationChanged(); 
                             _routerVm.ValidateDeviceStatus();
+                            ReavaluateAvailableCommands();
                         };
 
                         UndoRedoManager.Instance.StartChainOfActions(action);
@@ -789,6 +792,8 @@ namespace MapRouter.ViewModel
                 Action action = () => {
                     RaisePropertyChanged("NetworkDevices");
                     ReavaluateAvailableCommands();
+                    // The standby tile of a pair shows the same device's console.
+                    _routerVm.ExecuteForPairedPort(selectedDevVm, d => d.RaisePropertyChanged("AssignedNetworkId"));
                 };
 
                 UndoRedoManager.Instance.StartChainOfActions(action);
@@ -992,6 +997,8 @@ namespace MapRouter.ViewModel
                         {
                             Action action = delegate() {
                                 ReavaluateAvailableCommands();
+                                // The standby tile of a pair shows the same device's name.
+                                _routerVm.ExecuteForPairedPort(selectedDevVm, d => d.RaisePropertyChanged("Name"));
                             };
 
                             UndoRedoManager.Instance.StartChainOfActions(action);
@@ -1267,6 +1274,7 @@ namespace MapRouter.ViewModel
                     {
                         ReavaluateAvailableCommands();
                         RaisePropertyChanged("NetworkDevices");
+                        _routerVm.ExecuteForPairedPort(selectedDevVm, d => d.RaisePropertyChanged("AssignedNetworkId"));
                     };
 
                     // The old id is captured before the action runs, so undo can restore it after

@@ -1526,7 +1526,9 @@ namespace MapRouter.ViewModel
         /// <param name="option">The option string; "to" selects the destination, anything else the source</param>
         private void DeviceClickedForRouting(object sender, string option)
         {
-            DeviceViewModel sourceVm = sender as DeviceViewModel;
+            // A click on the standby half of a redundant pair chooses the pair through its base
+            // port, as a tile click on the main page does.
+            DeviceViewModel sourceVm = GetBaseDeviceViewModel(sender as DeviceViewModel);
             // Selecting one end clears that flag on every other port, so at most one source and
             // one destination stay selected, apart from a redundant partner. The clicked port also
             // loses the other role, which keeps source and destination from being the same port.

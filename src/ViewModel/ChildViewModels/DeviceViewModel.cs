@@ -45,7 +45,8 @@ namespace MapRouter.ViewModel.ChildViewModels
         }
 
         /// <summary>
-        /// The device the Router holds on this port; null when the port is empty.
+        /// The device the Router holds on this port; null when the port is empty. A port that
+        /// loses its device is neither FROM nor TO on the routing page.
         /// </summary>
         public Device Device
         {
@@ -53,6 +54,8 @@ namespace MapRouter.ViewModel.ChildViewModels
             set
             {
                 Router.Instance.ConnectDeviceToPort(PortIndex, value);
+                if (value == null)
+                    IsSelectedAsSource = IsSelectedAsDestination = false;
                 RaisePropertyChanged("Device");
                 RaisePropertyChanged("Name");
                 RaisePropertyChanged("AssignedNetworkId");
