@@ -329,10 +329,14 @@ namespace MapRouter.Base
                 }
             }
 
-            // Default for Master slave logic.
-            if (!hasMasterDestinationBeenEncountered && !newSrcLink.isMaster)
+            // Default for Master slave logic. Forced master also takes the role here when no
+            // other console destination held it. Only a link already in the map comes here
+            // unset, so the change is recorded for undo.
+            if ((!hasMasterDestinationBeenEncountered || masterMode == Routing_Master_Edit_Mode.Master) && !newSrcLink.isMaster)
             {
-                newSrcLink.isMaster = true;
+                UndoRedoManager.Instance.ExecuteAndRecordNewAction(
+                    () => { newSrcLink.isMaster = true; },
+                    () => { newSrcLink.isMaster = false; });
             }
 
             return false;
@@ -376,10 +380,10 @@ namespace MapRouter.Base
                     // Notify.
                     portsToNotify[dstPort] = true;
                     portsToNotify[con.Value.srcPort] = true;
-                    // For a redundant port, the odd partner (port + 1) is refreshed too. For
-                    // example, a change on port 4 also marks port 5.
-                    if (_ports[dstPort].IsPortRedundant) portsToNotify[dstPort + 1] = true;
-                    if (_ports[con.Value.srcPort].IsPortRedundant) portsToNotify[con.Value.srcPort + 1] = true;
+                    // For a redundant port, the other port of the pair is refreshed too. For
+                    // example, a change on port 4 also marks port 5, and one on port 5 marks 4.
+                    if (_ports[dstPort].IsPortRedundant) portsToNotify[dstPort ^ 1] = true;
+                    if (_ports[con.Value.srcPort].IsPortRedundant) portsToNotify[con.Value.srcPort ^ 1] = true;
                 }
             }
 

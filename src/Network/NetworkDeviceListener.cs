@@ -165,16 +165,19 @@ namespace MapRouter.Network
                     // goes out once the listener is enabled again.
                     if ((devicesResponedWithConfigInfo.Count > 0 || isUpdateRequired) && IsEnabled)
                     {
+                        // Cleared before the report, so a Disable meanwhile, whose timer callback
+                        // sets it again, still forces a report once the listener is enabled again.
+                        isUpdateRequired = false;
+
                         Console.WriteLine("NetworkDeviceListener reports " + cachedNetworkDevices.Count + " devices");
-                        // The live cache dictionary is sent, not a copy, so the UI sees later
-                        // changes made by this thread.
+                        // A copy of the cache is sent, so the UI never reads the dictionary that
+                        // the next scan changes on this thread.
+                        var reportedDevices = new Dictionary<String, NetworkDevice>(cachedNetworkDevices);
                         DispatcherHelper.CheckBeginInvokeOnUI(
                             () => Messenger.Default.Send<NetworkDevicesChangedNotification>(new NetworkDevicesChangedNotification
                             {
-                                networkDevices = cachedNetworkDevices
+                                networkDevices = reportedDevices
                             }));
-
-                        isUpdateRequired = false;
                     }
 
                 }
@@ -276,13 +279,14 @@ namespace MapRouter.Network
             EcoList.Clear();
             var LocalNetWorkList = new List<IPHostEntry>();
 
-            NetworkBrowser.GetIpList(ref LocalNetWorkList);
-            Console.WriteLine("Found {0} Devices", LocalNetWorkList.Count);
-
             try
             {
+                NetworkBrowser.GetIpList(ref LocalNetWorkList);
+                Console.WriteLine("Found {0} Devices", LocalNetWorkList.Count);
+
                 foreach (var HostEntry in LocalNetWorkList)
                 {
+                    DevName = "";
                     foreach (IPAddress IpAdd in HostEntry.AddressList)
                     {
                         // If a host has several IPv4 addresses, the last one is kept.
@@ -293,8 +297,8 @@ namespace MapRouter.Network
                         }
                     }
 
-                    // DevName is not reset between hosts, so a host with no IPv4 address is
-                    // checked under the previous host's name.
+                    // DevName is reset for each host, so a host with no IPv4 address matches
+                    // neither name below.
                     if (DevName.ToLower() == Dns.GetHostName().ToLower())
                     {
                         Console.WriteLine("Found Me       [{0}] On local Network", DevName);
@@ -318,8 +322,7 @@ namespace MapRouter.Network
 
 
 
-            // Released only on normal flow; an exception from GetIpList or GetHostName outside the
-            // try would leave the semaphore held.
+            // Every error is caught above, so the semaphore is always released.
             _pool.Release(1);
             LocalNetWorkList = null;
         }

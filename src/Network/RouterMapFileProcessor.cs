@@ -136,6 +136,9 @@ namespace MapRouter.Network {
             foreach(XElement portElement in mapDoc.Root.Elements("Port"))
             {
                 int portIndex = int.Parse(portElement.Attribute("num")?.Value) - 1;
+                // A port out of range is skipped, as in the first pass.
+                if (portIndex < 0 || portIndex >= 12)
+                    continue;
                 // The second port of a redundant pair carries no connections of its own. For
                 // example, file port 2 is skipped when port 1 is redundant.
                 if (portIndex % 2 == 1 && routerVm.DevicePorts[portIndex-1].IsRedundant)

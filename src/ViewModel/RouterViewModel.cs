@@ -1170,12 +1170,12 @@ namespace MapRouter.ViewModel
         private void HighlightSocketLabels(bool isHighlighted)
         {
             // The number collections hold MaxRoutedSockets items, so these writes need no range
-            // check. The name collections are sized to the device, so they are checked below. This
-            // dereferences _source.Device and _destination.Device without a null check, so it must
-            // only run while both are selected.
+            // check. The name collections are sized to the device, so they are checked below, and
+            // only while both ends are selected: the pointer can leave the grid when they are not.
             _routingSourceSocketNumbers[(int)SrcSocketMousePosition].IsHighlighted = isHighlighted;
             _routingDestinationSocketNumbers[(int)DstSocketMousePosition].IsHighlighted = isHighlighted;
-            if (SrcSocketMousePosition < _source.Device.DeviceDefinition.RoutingSourceSockets
+            if (_source != null && _destination != null
+                && SrcSocketMousePosition < _source.Device.DeviceDefinition.RoutingSourceSockets
                 && DstSocketMousePosition < _destination.Device.DeviceDefinition.RoutingDestinationSockets)
             {
                 _routingSourceSocketNames[(int)SrcSocketMousePosition].IsHighlighted = isHighlighted;

@@ -141,6 +141,18 @@ namespace MapRouter.Tests
         }
 
         [Fact]
+        public void ClearingTheStandbyPortOfAPairMadeAfterItWasRouted()
+        {
+            Router.Instance.ConnectDeviceToPort(10, new Device(getDeviceByTypeId(Device_Type.CDC8)));
+            Router.Instance.ConnectDeviceToPort(11, new Device(getDeviceByTypeId(Device_Type.CDC8)));
+            Route(4, 0, 11, 0);
+            map.SetPortRedundancy(10, true);
+
+            map.ClearRoutingForPort(11);
+            Assert.False(map.IsDestinationSocketRouted(11, 0));
+        }
+
+        [Fact]
         public void MoveAndSwapOfRouting()
         {
             Route(0, 0, 1, 0);
